@@ -253,3 +253,15 @@ public class EntityDiscoveryPlugin<TDbContext> where TDbContext : DbContext
 
     public int GetToolCallCount() => 0;
 }
+
+/// <summary>
+/// Creates the discovery plugin over TDbContext, so get_field_values can open a scope for the
+/// context and query it.
+/// </summary>
+public class EntityDiscoveryPluginFactory<TDbContext> : IEntityDiscoveryPluginFactory where TDbContext : DbContext
+{
+    public object Create(Dictionary<string, EntitySchema> schemas, IServiceProvider serviceProvider)
+    {
+        return new EntityDiscoveryPlugin<TDbContext>(schemas, serviceProvider);
+    }
+}

@@ -11,7 +11,7 @@ namespace Talrenia.AI.ODataQuery.Scripting;
 /// </summary>
 public class CodeExecutionGlobals
 {
-    public List<object> data { get; set; } = new();
+    public List<dynamic> data { get; set; } = new();
 }
 
 /// <summary>

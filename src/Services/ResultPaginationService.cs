@@ -209,7 +209,7 @@ public class ResultPaginationService
         return (numericFields, categoricalFields);
     }
     
-    private static IEnumerable<(string Name, object? Value)> GetProperties(object obj)
+    internal static IEnumerable<(string Name, object? Value)> GetProperties(object obj)
     {
         if (obj is IDictionary<string, object?> dict)
         {

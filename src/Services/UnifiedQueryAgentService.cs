@@ -136,7 +136,7 @@ public class UnifiedQueryAgentService<TDbContext>
       // Configure execution settings with auto function choice
       var executionSettings = new OpenAIPromptExecutionSettings
       {
-        FunctionChoiceBehavior = FunctionChoiceBehavior.Auto()
+        FunctionChoiceBehavior = FunctionChoiceBehavior.Auto(autoInvoke: false)
       };
 
       // Build the chat history with system prompt
