@@ -289,12 +289,13 @@ public class QueryExecutionPlugin<TDbContext> where TDbContext : DbContext
                 throw new InvalidOperationException("BuildQueryOptions method not found");
             }
 
-            // Only the query options are built, with $top=1, and nothing runs against the
-            // database. So only errors raised while building the options mark the filter invalid.
+            // Only the query options are built and the filter parsed, with $top=1, and nothing runs
+            // against the database.
             var testQuery = $"$filter={filter}&$top=1";
-            // The returned options are discarded; reaching the next line means the filter was
-            // accepted.
-            buildMethod.Invoke(_modelBuilder, new object[] { testQuery, queryable });
+            // The options parse $filter lazily, so reading its clause makes an unknown field or bad
+            // syntax throw here; reaching the next line means the filter was accepted.
+            var options = buildMethod.Invoke(_modelBuilder, new object[] { testQuery, queryable });
+            _ = ((Microsoft.AspNetCore.OData.Query.ODataQueryOptions?)options)?.Filter?.FilterClause;
 
             return JsonSerializer.Serialize(new
             {

@@ -965,7 +965,7 @@ public class AzureOpenAITranslationService
         {
             // Suggest filters on important but unfiltered fields
             var unfilteredKeyFields = primarySchema.Fields
-                .Where(f => f.Type is "String" or "DateTime" or "Int32" or "Boolean")
+                .Where(f => f.Type is "string" or "DateTime" or "int" or "bool")
                 .Take(3)
                 .ToList();
 

@@ -704,7 +704,7 @@ public class UnifiedQueryAgentService<TDbContext>
     if (!string.IsNullOrEmpty(entityName) && schemas.TryGetValue(entityName, out var schema))
     {
       var fieldNames = schema.Fields
-        .Where(f => f.Type == "String" || f.Type == "DateTime" || f.Type == "Int32" || f.Type == "Boolean" || f.Type == "Decimal")
+        .Where(f => f.Type == "string" || f.Type == "DateTime" || f.Type == "int" || f.Type == "bool" || f.Type == "decimal")
         .Select(f => $"{f.Name} ({f.Type})")
         .Take(10)
         .ToList();
