@@ -221,9 +221,8 @@ public class AzureOpenAITranslationService
         tokenUsage.DiscoveryPhaseTokens = discoveryTokens.TotalTokens;
 
         // Count tool calls from the chat history (FunctionCallContent, not "tool" role)
-        toolCallCount = discoveryHistory.Count(m =>
-            m.Role == AuthorRole.Tool ||
-            (m.Role == AuthorRole.Assistant && m.Items.Any(i => i is FunctionCallContent)));
+        toolCallCount = discoveryHistory.Sum(m =>
+            m.Role == AuthorRole.Assistant ? m.Items.Count(i => i is FunctionCallContent) : 0);
 
         _logger.LogInformation("Phase 1 conversation history ({MessageCount} messages):", discoveryHistory.Count);
 
