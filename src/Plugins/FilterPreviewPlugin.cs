@@ -78,6 +78,7 @@ public class FilterPreviewPlugin
             var scriptOptions = ScriptOptions.Default
                 .AddReferences(typeof(object).Assembly) // System
                 .AddReferences(typeof(Enumerable).Assembly) // System.Linq
+                .AddReferences(typeof(Microsoft.CSharp.RuntimeBinder.Binder).Assembly) // dynamic
                 .AddImports("System", "System.Linq", "System.Collections.Generic");
 
             // Provide the globals object with typed list for dynamic dispatch

@@ -135,18 +135,13 @@ public class CSharpScriptingService
             return Task.FromResult((cachedScript, warnings));
         }
 
-        // Parse the syntax tree
-        var syntaxTree = CSharpSyntaxTree.ParseText(scriptCode);
+        // Compile the script
+        var script = CSharpScript.Create(scriptCode, _scriptOptions, typeof(TGlobals));
 
-        // Create compilation for security analysis
-        var compilation = CSharpCompilation.Create(
-            "ScriptAssembly",
-            new[] { syntaxTree },
-            _scriptOptions.MetadataReferences,
-            new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));
-
-        // Analyze for security violations before compilation
-        var (isSecure, securityViolations) = _securityAnalyzer.AnalyzeScript(compilation);
+        // The script's own compilation carries its imports, references and globals, so the
+        // analysis binds every name the script uses. Analyze for security violations before
+        // checking its diagnostics.
+        var (isSecure, securityViolations) = _securityAnalyzer.AnalyzeScript((CSharpCompilation)script.GetCompilation());
         if (!isSecure)
         {
             // SecurityException is what makes the executor stop retrying, so the exception type
@@ -154,9 +149,6 @@ public class CSharpScriptingService
             throw new SecurityException(
                 $"Script is insecure and cannot be compiled: {string.Join(", ", securityViolations)}");
         }
-
-        // Compile the script
-        var script = CSharpScript.Create(scriptCode, _scriptOptions, typeof(TGlobals));
 
         // Get diagnostics
         var diagnostics = script.GetCompilation().GetDiagnostics();
