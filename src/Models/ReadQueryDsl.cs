@@ -128,30 +128,15 @@ public class OrderByDsl
 /// <summary>
 /// An expanded navigation with its own query options and one further level of expands.
 /// </summary>
-public class ExpandDsl
+public class ExpandDsl : NestedExpandDsl
 {
-    [JsonPropertyName("path")]
-    public string Path { get; set; } = string.Empty;
-
-    [JsonPropertyName("select")]
-    public List<string>? Select { get; set; }
-
-    [JsonPropertyName("filter")]
-    public FilterDsl? Filter { get; set; }
-
-    [JsonPropertyName("orderBy")]
-    public List<OrderByDsl>? OrderBy { get; set; }
-
-    [JsonPropertyName("top")]
-    public int? Top { get; set; }
-
-    [JsonPropertyName("skip")]
-    public int? Skip { get; set; }
-
     [JsonPropertyName("nestedExpands")]
     public List<NestedExpandDsl>? NestedExpands { get; set; }
 }
 
+/// <summary>
+/// An expanded navigation with its own query options.
+/// </summary>
 public class NestedExpandDsl
 {
     [JsonPropertyName("path")]
