@@ -1,5 +1,7 @@
 using System.ComponentModel;
+using System.Security;
 using System.Text.Json;
+using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.Scripting;
 using Microsoft.CodeAnalysis.CSharp.Scripting;
 using Microsoft.Extensions.Logging;
@@ -143,15 +145,23 @@ Example: result = data.Where(x => x.Status == ""Active"" && x.Price > 100).ToLis
                 "[CodePlugin-{InstanceId}] Executing script with {Count} input records",
                 _instanceId, _results.Count);
 
-            // Execute with timeout
+            // The script is checked for forbidden APIs before it runs; records are read by dynamic
+            // member access, so dynamic operations are let through.
+            var script = CSharpScript.Create<object>(wrappedCode, scriptOptions, typeof(CodeExecutionGlobals));
+            var (isSecure, violations) = new ScriptSecurityAnalyzer(new ScriptSecurityOptions { AllowDynamicOperations = true })
+                .AnalyzeScript((CSharpCompilation)script.GetCompilation());
+            if (!isSecure)
+            {
+                throw new SecurityException($"Script is insecure and cannot be run: {string.Join(", ", violations)}");
+            }
+
+            // Execute with timeout; the script runs off this thread, so the wait ends at the
+            // timeout even when the script never checks the token
             using var timeoutCts = new CancellationTokenSource(ExecutionTimeout);
             using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(timeoutCts.Token, cancellationToken);
 
-            var evalResult = await CSharpScript.EvaluateAsync<object>(
-                wrappedCode,
-                scriptOptions,
-                globals,
-                cancellationToken: linkedCts.Token);
+            var evalResult = (await Task.Run(() => script.RunAsync(globals, cancellationToken: linkedCts.Token), linkedCts.Token)
+                .WaitAsync(linkedCts.Token)).ReturnValue;
 
             stopwatch.Stop();
 
@@ -301,7 +311,7 @@ Example: result = data.Where(x => x.Status == ""Active"" && x.Price > 100).ToLis
         {
             return queryable.ToList();
         }
-        if (results is System.Collections.IEnumerable enumerable)
+        if (results is System.Collections.IEnumerable enumerable and not string)
         {
             return enumerable.Cast<object>().ToList();
         }

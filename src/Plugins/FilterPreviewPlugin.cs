@@ -2,12 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Security;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Scripting;
 using Microsoft.CodeAnalysis.Scripting;
 using Microsoft.SemanticKernel;
+using Talrenia.AI.ODataQuery.Scripting;
 
 namespace Talrenia.AI.ODataQuery.Plugins;
 
@@ -84,9 +87,23 @@ public class FilterPreviewPlugin
             // Provide the globals object with typed list for dynamic dispatch
             var globals = new FilterPreviewGlobals { data = _results };
 
-            // Use timeout to prevent DoS
+            // The script is checked for forbidden APIs before it runs; records are read by dynamic
+            // member access, so dynamic operations are let through.
+            var script = CSharpScript.Create<object>(scriptCode, scriptOptions, typeof(FilterPreviewGlobals));
+            var (isSecure, violations) = new ScriptSecurityAnalyzer(new ScriptSecurityOptions
+            {
+                AdditionalAllowedNamespaces = { typeof(FilterPreviewGlobals).Namespace! },
+                AllowDynamicOperations = true
+            }).AnalyzeScript((CSharpCompilation)script.GetCompilation());
+            if (!isSecure)
+            {
+                throw new SecurityException($"Script is insecure and cannot be run: {string.Join(", ", violations)}");
+            }
+
+            // Use timeout to prevent DoS; the script runs off this thread, so the wait ends at the
+            // timeout even when the script never checks the token
             using var cts = new CancellationTokenSource(FilterTimeout);
-            var result = await CSharpScript.EvaluateAsync<object>(scriptCode, scriptOptions, globals, cancellationToken: cts.Token);
+            var result = (await Task.Run(() => script.RunAsync(globals, cancellationToken: cts.Token), cts.Token).WaitAsync(cts.Token)).ReturnValue;
 
             // Use dynamic to extract properties from the anonymous result
             var matchCount = ((dynamic)result).MatchCount;

@@ -179,7 +179,8 @@ public class CSharpCodeExecutor
 			}
 
 			// The same scriptGlobals instance is reused across attempts, so an AnalysisResult from
-			// a failed run could persist.
+			// a failed run is cleared first.
+			scriptGlobals.AnalysisResult = null;
 			try
 			{
 				// Compile and execute

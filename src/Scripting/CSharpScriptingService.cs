@@ -43,15 +43,14 @@ public class ScriptingOptions
 public class CSharpScriptingService
 {
     /// <summary>
-    /// The script cache is static, so compiled scripts are shared across every instance, whatever
-    /// options each one was built with.
+    /// Each instance keeps its own script cache, since options differ between instances.
     /// </summary>
     private readonly ScriptSecurityAnalyzer _securityAnalyzer;
     private readonly ScriptOptions _scriptOptions;
     private readonly int _maxCodeLength;
 
-    // Caching compiled scripts by hash
-    private static readonly ConcurrentDictionary<string, Script<object>> _compiledScriptCache = new();
+    // Caching compiled scripts by globals type and hash
+    private readonly ConcurrentDictionary<(Type, string), Script<object>> _compiledScriptCache = new();
 
     /// <summary>
     /// Creates a CSharpScriptingService with default options
@@ -129,7 +128,7 @@ public class CSharpScriptingService
         }
 
         // Check cache first
-        if (_compiledScriptCache.TryGetValue(scriptHash, out var cachedScript))
+        if (_compiledScriptCache.TryGetValue((typeof(TGlobals), scriptHash), out var cachedScript))
         {
             // A cache hit returns no warnings, even if the first compilation reported some.
             return Task.FromResult((cachedScript, warnings));
@@ -171,7 +170,7 @@ public class CSharpScriptingService
         warnings.AddRange(scriptWarnings);
 
         // Cache the compiled script
-        _compiledScriptCache.TryAdd(scriptHash, script);
+        _compiledScriptCache.TryAdd((typeof(TGlobals), scriptHash), script);
 
         return Task.FromResult((script, warnings));
     }
@@ -190,8 +189,10 @@ public class CSharpScriptingService
         CancellationToken cancellationToken = default)
         where TGlobals : class
     {
-        // Execute script directly
-        return await compiledScript.RunAsync(globals, cancellationToken);
+        // The script runs off the caller's thread, so cancellation ends the wait even when the
+        // script never checks the token
+        return await Task.Run(() => compiledScript.RunAsync(globals, cancellationToken), cancellationToken)
+            .WaitAsync(cancellationToken);
     }
 
     /// <summary>
@@ -234,7 +235,6 @@ public class CSharpScriptingService
     /// </summary>
     public void ClearCache()
     {
-        // Clears the cache for all instances in the process, because the cache is static.
         _compiledScriptCache.Clear();
     }
 }

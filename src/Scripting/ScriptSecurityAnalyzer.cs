@@ -21,6 +21,11 @@ public class ScriptSecurityOptions
     /// Additional methods that should be forbidden (beyond the defaults)
     /// </summary>
     public HashSet<string> AdditionalForbiddenMethods { get; set; } = new();
+    /// <summary>
+    /// Lets dynamic operations through, for scripts that read records by dynamic member access;
+    /// they bind at run time and are not checked
+    /// </summary>
+    public bool AllowDynamicOperations { get; set; }
 }
 /// <summary>
 /// Analyzes compiled scripts for security violations
@@ -100,6 +105,7 @@ public class ScriptSecurityAnalyzer
     private readonly HashSet<string> _allowedNamespaces;
     private readonly HashSet<string> _forbiddenTypes;
     private readonly HashSet<string> _forbiddenMethods;
+    private readonly bool _allowDynamicOperations;
     /// <summary>
     /// Create a script security analyzer with default rules
     /// </summary>
@@ -115,6 +121,7 @@ public class ScriptSecurityAnalyzer
         _allowedNamespaces = new HashSet<string>(DefaultAllowedNamespaces);
         _forbiddenTypes = new HashSet<string>(DefaultForbiddenTypes);
         _forbiddenMethods = new HashSet<string>(DefaultForbiddenMethods);
+        _allowDynamicOperations = options?.AllowDynamicOperations ?? false;
         
         // Add custom options if provided
         if (options != null)
@@ -152,7 +159,7 @@ public class ScriptSecurityAnalyzer
             var symbol = model.GetSymbolInfo(node).Symbol;
             
             // Dynamic operations are bound at runtime and cannot be checked here
-            if (symbol == null && IsDynamicOperation(model, node))
+            if (symbol == null && !_allowDynamicOperations && IsDynamicOperation(model, node))
             {
                 var line = node.GetLocation().GetLineSpan().StartLinePosition.Line + 1;
                 violations.Add($"Dynamic operation not allowed at line {line}");

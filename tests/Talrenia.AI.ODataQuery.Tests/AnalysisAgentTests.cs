@@ -114,4 +114,29 @@ public sealed class AnalysisAgentTests : IDisposable
         Assert.Equal(("Bo", 15), (Names(result), result.IterationsUsed));
         Assert.Equal("Maximum iterations (15) reached", Assert.Single(result.Warnings));
     }
+
+    [Theory]
+    [InlineData("CodeExecution-ExecuteCode", "code", "result = System.IO.File.ReadAllLines(\"customers.csv\");")]
+    [InlineData("FilterPreview-PreviewFilter", "expression", "System.IO.File.Exists(\"customers.csv\")")]
+    public async Task Code_that_touches_files_is_refused_by_the_tools(string tool, string argument, string code)
+    {
+        _model.CallTools((tool, new Dictionary<string, string> { [argument] = code })).Reply("Done.");
+
+        await Analyze();
+
+        var answer = JsonDocument.Parse(ToolAnswer(1)).RootElement;
+        Assert.False(answer.GetProperty("success").GetBoolean());
+        Assert.StartsWith("Script is insecure and cannot be run: Forbidden type: File", answer.GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public async Task Code_that_runs_past_its_token_times_out()
+    {
+        var plugin = new Plugins.CodeExecutionPlugin(new Scripting.CSharpScriptingService(), new List<object> { 1 }, "Customer", "");
+        using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+
+        var answer = JsonDocument.Parse(await plugin.ExecuteCode("long n = 0; while (n < 4_000_000_000) n++; result = n;", cancellation.Token)).RootElement;
+
+        Assert.Equal("Code execution timed out after 30 seconds", answer.GetProperty("error").GetString());
+    }
 }

@@ -119,6 +119,17 @@ public sealed class CodeExecutorTests : IDisposable
         Assert.Equal(42, globals.AnalysisResult);
     }
 
+    [Fact]
+    public async Task A_script_cached_by_a_lax_instance_is_still_refused_by_a_strict_one()
+    {
+        var code = "var c = new Customer();";
+        await Scripting().CompileAndExecuteAsync(code, new ScriptGlobals());
+
+        var strict = new CSharpScriptingService(new ScriptingOptions { AdditionalReferences = { typeof(Customer).Assembly }, AdditionalImports = { "Example" } });
+
+        await Assert.ThrowsAsync<SecurityException>(() => strict.CompileAndExecuteAsync(code, new ScriptGlobals()));
+    }
+
     [Theory]
     [InlineData("System.Environment.Exit(1);", "Forbidden type: Environment at line 1")]
     [InlineData("var t = Activator.CreateInstance(typeof(string));", "Forbidden method: Activator.CreateInstance at line 1")]
