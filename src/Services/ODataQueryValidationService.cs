@@ -17,15 +17,19 @@ public class ODataQueryValidationService
     private readonly ILogger<ODataQueryValidationService> _logger;
 
     // Regex patterns for OData query parsing
-    private static readonly Regex SelectPattern = new(@"\$select=([^&]+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-    private static readonly Regex FilterPattern = new(@"\$filter=([^&]+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-    private static readonly Regex OrderByPattern = new(@"\$orderby=([^&]+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-    private static readonly Regex ExpandPattern = new(@"\$expand=([^&]+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    // These four are matched against each option on its own, so one nested in $expand is not read
+    // as a top-level option
+    private static readonly Regex SelectPattern = new(@"^\??\$select=(.+)", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
+    private static readonly Regex FilterPattern = new(@"^\??\$filter=(.+)", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
+    private static readonly Regex OrderByPattern = new(@"^\??\$orderby=(.+)", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
+    private static readonly Regex ExpandPattern = new(@"^\??\$expand=(.+)", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
     private static readonly Regex TopPattern = new(@"\$top=(\d+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex SkipPattern = new(@"\$skip=(\d+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
-    // Pattern to extract field names from filter expressions
-    private static readonly Regex FieldInFilterPattern = new(@"(\w+)\s+(?:eq|ne|gt|ge|lt|le)\s+|(?:contains|startswith|endswith)\s*\(\s*(\w+)\s*,", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    // Pattern to extract field names from filter expressions: left of a comparison, first in
+    // contains/startswith/endswith, or right of a comparison, in a function's arguments or after a
+    // parenthesis, where no function name, lambda variable or keyword stands
+    private static readonly Regex FieldInFilterPattern = new(@"(\w+)\s+(?:eq|ne|gt|ge|lt|le)\s+|(?:contains|startswith|endswith)\s*\(\s*(\w+)\s*,|(?<=(?:\b(?:eq|ne|gt|ge|lt|le)\s+|[(,]\s*))(?!(?:true|false|null|not)\b)([A-Za-z_]\w*)\b(?!\s*[(:])", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     public ODataQueryValidationService(
         IOptions<QueryAllowlistOptions> allowlistOptions,
@@ -68,17 +72,16 @@ public class ODataQueryValidationService
                 return result;
             }
 
-            // Parse query components
+            // Parse query components; options are split at '&' before they are decoded, so an
+            // encoded ampersand stays inside its value
             var decodedQuery = HttpUtility.UrlDecode(odataQuery);
+            var decodedOptions = odataQuery.Split('&').Select(HttpUtility.UrlDecode).ToList();
 
             // Validate $select fields
-            var selectMatch = SelectPattern.Match(decodedQuery);
-            // Each option is checked only if present, and only its first occurrence is read; a
-            // repeated option such as a second $filter is never examined.
-            if (selectMatch.Success)
+            // Each option is checked wherever it occurs; a repeated option such as a second
+            // $filter is examined too.
+            foreach (var selectMatch in decodedOptions.Select(o => SelectPattern.Match(o!)).Where(m => m.Success))
             {
-                // The captured value stops at the first '&', so an ampersand inside a decoded
-                // literal truncates what is checked.
                 var selectValue = selectMatch.Groups[1].Value;
                 var selectResult = ValidateSelect(selectValue, entityAllowlist, entityName);
                 result.Errors.AddRange(selectResult.Errors);
@@ -86,8 +89,7 @@ public class ODataQueryValidationService
             }
 
             // Validate $filter expressions
-            var filterMatch = FilterPattern.Match(decodedQuery);
-            if (filterMatch.Success)
+            foreach (var filterMatch in decodedOptions.Select(o => FilterPattern.Match(o!)).Where(m => m.Success))
             {
                 var filterValue = filterMatch.Groups[1].Value;
                 var filterResult = ValidateFilter(filterValue, entityAllowlist, entityName);
@@ -96,8 +98,7 @@ public class ODataQueryValidationService
             }
 
             // Validate $orderby fields
-            var orderByMatch = OrderByPattern.Match(decodedQuery);
-            if (orderByMatch.Success)
+            foreach (var orderByMatch in decodedOptions.Select(o => OrderByPattern.Match(o!)).Where(m => m.Success))
             {
                 var orderByValue = orderByMatch.Groups[1].Value;
                 var orderByResult = ValidateOrderBy(orderByValue, entityAllowlist, entityName);
@@ -106,8 +107,7 @@ public class ODataQueryValidationService
             }
 
             // Validate $expand navigations
-            var expandMatch = ExpandPattern.Match(decodedQuery);
-            if (expandMatch.Success)
+            foreach (var expandMatch in decodedOptions.Select(o => ExpandPattern.Match(o!)).Where(m => m.Success))
             {
                 var expandValue = expandMatch.Groups[1].Value;
                 var expandResult = ValidateExpand(expandValue, entityAllowlist, entityName);
@@ -200,13 +200,12 @@ public class ODataQueryValidationService
             result.Errors.Add($"Filter has {predicateCount} predicates, which exceeds the maximum of {_allowlistOptions.MaxPredicates}");
         }
 
-        // Extract and validate fields used in filter
-        var filterFields = FieldInFilterPattern.Matches(filterValue)
-            .SelectMany(m => new[] { m.Groups[1].Value, m.Groups[2].Value })
+        // Extract and validate fields used in filter; string literals are blanked first so their
+        // words are not read as fields
+        var filterFields = FieldInFilterPattern.Matches(Regex.Replace(filterValue, "'[^']*'", "''"))
+            .SelectMany(m => new[] { m.Groups[1].Value, m.Groups[2].Value, m.Groups[3].Value })
             .Where(f => !string.IsNullOrEmpty(f));
 
-        // Only fields directly left of a comparison operator or first in
-        // contains/startswith/endswith are extracted; fields in other positions go unchecked.
         foreach (var field in filterFields)
         {
             if (!entityAllowlist.AllowedFields.Contains(field, StringComparer.OrdinalIgnoreCase))
@@ -254,25 +253,34 @@ public class ODataQueryValidationService
 
         // Check expand depth (rough calculation based on nested parentheses)
         var maxDepth = CountExpandDepth(expandValue);
-        // Depth starts at 1 for the top level, so "Orders(Lines)" has depth 2.
+        // Depth starts at 1 for the top level, so "Orders($expand=Lines)" has depth 2.
         if (maxDepth > _allowlistOptions.MaxExpandDepth)
         {
             result.Errors.Add($"Expand depth {maxDepth} exceeds maximum allowed depth of {_allowlistOptions.MaxExpandDepth}");
         }
 
         // Extract navigation property names
-        var navigationPaths = ExtractNavigationPaths(expandValue);
+        var nestedOptions = new Dictionary<string, string>();
+        var navigationPaths = ExtractNavigationPaths(expandValue, nestedOptions);
 
         foreach (var navPath in navigationPaths)
         {
-            // Only top-level paths are compared against the allowlist; navigations nested inside
-            // parentheses are counted for depth but not checked by name.
-            var isAllowed = entityAllowlist.AllowedNavigations
-                .Any(n => n.Path.Equals(navPath, StringComparison.OrdinalIgnoreCase));
+            // Top-level paths are compared against the allowlist; the options nested in an allowed
+            // path are validated as a query of its target entity.
+            var navigation = entityAllowlist.AllowedNavigations
+                .FirstOrDefault(n => n.Path.Equals(navPath, StringComparison.OrdinalIgnoreCase));
 
-            if (!isAllowed)
+            if (navigation == null)
             {
                 result.Errors.Add($"Navigation path '{navPath}' is not allowed for entity '{entityName}'");
+            }
+            else if (nestedOptions.TryGetValue(navPath, out var options))
+            {
+                var nestedResult = Validate(
+                    _allowlistOptions.AllowedEntitiesByType.TryGetValue(navigation.TargetEntityType, out var target) ? target.EntityName : navigation.TargetEntityType.Name,
+                    NestedQuery(options));
+                result.Errors.AddRange(nestedResult.Errors);
+                result.Warnings.AddRange(nestedResult.Warnings);
             }
         }
 
@@ -281,33 +289,47 @@ public class ODataQueryValidationService
 
     private int CountExpandDepth(string expandValue)
     {
-        // Starting at 1 means an expand with no parentheses reports depth 1.
+        // Starting at 1 means an expand with no nested $expand reports depth 1. Each nested $expand
+        // adds a level until the parenthesis around it closes; other parentheses add none.
         var maxDepth = 1;
         var currentDepth = 1;
+        var parentheses = 0;
+        var expandLevels = new Stack<int>();
 
-        foreach (char c in expandValue)
+        for (var i = 0; i < expandValue.Length; i++)
         {
+            var c = expandValue[i];
             if (c == '(')
             {
-                currentDepth++;
-                maxDepth = Math.Max(maxDepth, currentDepth);
+                parentheses++;
             }
             else if (c == ')')
             {
-                // The floor of 1 keeps stray closing parentheses from lowering the depth below the
-                // top level and hiding later nesting.
-                currentDepth = Math.Max(1, currentDepth - 1);
+                parentheses--;
+                while (expandLevels.Count > 0 && expandLevels.Peek() > parentheses)
+                {
+                    expandLevels.Pop();
+                    currentDepth--;
+                }
+            }
+            else if (string.Compare(expandValue, i, "$expand=", 0, 8, StringComparison.OrdinalIgnoreCase) == 0)
+            {
+                expandLevels.Push(parentheses);
+                currentDepth++;
+                maxDepth = Math.Max(maxDepth, currentDepth);
             }
         }
 
         return maxDepth;
     }
 
-    private List<string> ExtractNavigationPaths(string expandValue)
+    private List<string> ExtractNavigationPaths(string expandValue, Dictionary<string, string> nestedOptions)
     {
-        // Simple parser to extract navigation property names from expand expression
+        // Simple parser to extract navigation property names from expand expression, with the
+        // options nested in each name's parentheses
         var paths = new List<string>();
         var parts = new StringBuilder();
+        var nested = new StringBuilder();
         var parenthesesCount = 0;
 
         foreach (char c in expandValue)
@@ -323,6 +345,10 @@ public class ODataQueryValidationService
                     paths.Add(parts.ToString().Trim());
                     parts.Clear();
                 }
+                if (parenthesesCount > 0)
+                {
+                    nested.Append(c);
+                }
                 parenthesesCount++;
             }
             else if (c == ')')
@@ -330,6 +356,15 @@ public class ODataQueryValidationService
                 // Unbalanced ')' can drive this negative, after which later top-level names are no
                 // longer collected.
                 parenthesesCount--;
+                if (parenthesesCount > 0)
+                {
+                    nested.Append(c);
+                }
+                else if (parenthesesCount == 0 && paths.Count > 0)
+                {
+                    nestedOptions[paths[^1]] = nested.ToString();
+                    nested.Clear();
+                }
             }
             else if (c == ',' && parenthesesCount == 0)
             {
@@ -344,6 +379,10 @@ public class ODataQueryValidationService
             {
                 parts.Append(c);
             }
+            else
+            {
+                nested.Append(c);
+            }
         }
 
         // The final name has no trailing comma, so it is collected here.
@@ -353,6 +392,24 @@ public class ODataQueryValidationService
         }
 
         return paths;
+    }
+
+    /// <summary>
+    /// Turns options nested in an expand, separated by ';' outside parentheses, into a query whose
+    /// options each decode back to themselves
+    /// </summary>
+    private static string NestedQuery(string nestedOptions)
+    {
+        var query = new StringBuilder();
+        var depth = 0;
+
+        foreach (char c in nestedOptions)
+        {
+            depth += c == '(' ? 1 : c == ')' ? -1 : 0;
+            query.Append(c == ';' && depth == 0 ? "&" : c is '%' or '&' or '+' ? Uri.HexEscape(c) : c.ToString());
+        }
+
+        return query.ToString();
     }
 }
 
