@@ -85,10 +85,10 @@ public class NavigationRulesBuilder<TEntity>
         {
             var genericDef = type.GetGenericTypeDefinition();
             // The last check catches other generic collections whose only type argument is the
-            // element type.
+            // element type; a type with more arguments, such as a dictionary, is not one of them.
             if (genericDef == typeof(ICollection<>) || genericDef == typeof(IEnumerable<>) ||
                 genericDef == typeof(IList<>) || genericDef == typeof(List<>) || genericDef == typeof(HashSet<>) ||
-                typeof(ICollection<>).MakeGenericType(type.GetGenericArguments()).IsAssignableFrom(type))
+                (type.GetGenericArguments().Length == 1 && typeof(ICollection<>).MakeGenericType(type.GetGenericArguments()).IsAssignableFrom(type)))
             {
                 var elemType = type.GetGenericArguments()[0];
                 return elemType.IsClass && elemType != typeof(string);

@@ -156,9 +156,9 @@ public class QueryExecutionPlugin<TDbContext> where TDbContext : DbContext
                 throw new InvalidOperationException("BuildQueryOptions method not found");
             }
 
-            // Exceptions thrown inside the invoked method arrive wrapped in
-            // TargetInvocationException, so the catch below sees the wrapper's message.
-            var queryOptions = buildMethod.Invoke(_modelBuilder, new object[] { odataQuery, queryable })
+            // Exceptions thrown inside the invoked method arrive unwrapped, so the catch below sees
+            // the real message.
+            var queryOptions = buildMethod.Invoke(_modelBuilder, System.Reflection.BindingFlags.DoNotWrapExceptions, null, new object[] { odataQuery, queryable }, null)
                 ?? throw new InvalidOperationException("BuildQueryOptions returned null");
 
             // Call ExecuteAsync<T>() via reflection
@@ -294,7 +294,7 @@ public class QueryExecutionPlugin<TDbContext> where TDbContext : DbContext
             var testQuery = $"$filter={filter}&$top=1";
             // The options parse $filter lazily, so reading its clause makes an unknown field or bad
             // syntax throw here; reaching the next line means the filter was accepted.
-            var options = buildMethod.Invoke(_modelBuilder, new object[] { testQuery, queryable });
+            var options = buildMethod.Invoke(_modelBuilder, System.Reflection.BindingFlags.DoNotWrapExceptions, null, new object[] { testQuery, queryable }, null);
             _ = ((Microsoft.AspNetCore.OData.Query.ODataQueryOptions?)options)?.Filter?.FilterClause;
 
             return JsonSerializer.Serialize(new
@@ -323,7 +323,7 @@ public class QueryExecutionPlugin<TDbContext> where TDbContext : DbContext
         // "not found" gets the field-name hint. Lowercasing makes every match case-insensitive.
         var lowerError = errorMessage.ToLowerInvariant();
 
-        if (lowerError.Contains("arithmetic") || lowerError.Contains("div") || lowerError.Contains("mul"))
+        if (lowerError.Contains("arithmetic") || System.Text.RegularExpressions.Regex.IsMatch(lowerError, @"\b(div(ide)?|mul(tiply)?)\b"))
         {
             return "OData arithmetic expressions (div, mul, add, sub) are not supported in filters. " +
                    "Execute a simple query first, then use ExecuteFilter from CodeExecution plugin for arithmetic comparisons.";

@@ -185,7 +185,7 @@ public class DslCompilerService
         var result = new ValidationResult<string>();
         
         // This check only rejects a caller-supplied starting count; every entry point passes 0, so
-        // the real limit comes from the per-condition count inside the group loop below.
+        // the real limit comes from the condition counts checked below.
         if (predicateCount > _allowlistOptions.MaxPredicates)
         {
             result.Errors.Add($"Filter exceeds maximum predicates limit of {_allowlistOptions.MaxPredicates}");
@@ -208,6 +208,12 @@ public class DslCompilerService
                 conditions.Add(conditionResult.Value!);
                 predicateCount++;
             }
+
+            if (predicateCount > _allowlistOptions.MaxPredicates)
+            {
+                result.Errors.Add($"Filter exceeds maximum predicates limit of {_allowlistOptions.MaxPredicates}");
+                return result;
+            }
         }
 
         // Process nested groups
@@ -217,7 +223,7 @@ public class DslCompilerService
             {
                 // The whole group is counted before any of it is compiled, so a group that would
                 // cross MaxPredicates is rejected as a unit. Top-level conditions are counted too,
-                // but they are never checked against the limit on their own.
+                // and were checked against the limit on their own above.
                 if (predicateCount + (group.Conditions?.Count ?? 0) > _allowlistOptions.MaxPredicates)
                 {
                     result.Errors.Add($"Filter exceeds maximum predicates limit of {_allowlistOptions.MaxPredicates}");

@@ -175,7 +175,8 @@ namespace Talrenia.AI.ODataQuery.Services
 
             var entityType2 = dbContext.Model.FindEntityType(entityType);
             var tableName = entityType2?.GetTableName();
-            var propertyName = propertyInfo.Name;
+            // The SQL names the property's mapped column, which may differ from the property name
+            var propertyName = entityType2?.FindProperty(propertyInfo.Name)?.GetColumnName() ?? propertyInfo.Name;
 
             if (string.IsNullOrEmpty(tableName))
             {

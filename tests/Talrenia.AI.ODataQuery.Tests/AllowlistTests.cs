@@ -55,6 +55,20 @@ public class AllowlistTests
         Assert.Empty(options.AllowedEntities["OrderLine"].AllowedNavigations);
     }
 
+    private class Tagged
+    {
+        public int Id { get; set; }
+        public Dictionary<string, Order> Tags { get; set; } = new();
+    }
+
+    [Fact]
+    public void AllowAll_builds_over_a_property_with_two_type_arguments()
+    {
+        var options = Library.Options(builder => builder.Entity<Tagged>(e => e.Navigations(n => n.AllowAll())));
+
+        Assert.Equal(new[] { "Tags" }, options.AllowedEntities["Tagged"].AllowedNavigations.Select(n => n.Path));
+    }
+
     [Fact]
     public void ExpressionUtility_reads_property_paths_and_rejects_the_rest()
     {

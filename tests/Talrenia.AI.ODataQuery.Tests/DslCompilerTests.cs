@@ -109,6 +109,7 @@ public class DslCompilerTests
     [InlineData("""{"primaryEntity":"Customer","filter":{"conditions":[{"property":"Name","operator":"in","value":"a"}]}}""", "Compilation error: 'in' operator requires an array value")]
     [InlineData("""{"primaryEntity":"Customer","filter":{"groups":[{"conditions":[]}]}}""", "Filter group must contain at least one condition")]
     [InlineData("""{"primaryEntity":"Customer","filter":{"conditions":[{"property":"Id","operator":"gt","value":1},{"property":"Id","operator":"gt","value":2}],"groups":[{"conditions":[{"property":"Id","operator":"gt","value":3},{"property":"Id","operator":"gt","value":4},{"property":"Id","operator":"gt","value":5}]}]}}""", "Filter exceeds maximum predicates limit of 4")]
+    [InlineData("""{"primaryEntity":"Customer","filter":{"conditions":[{"property":"Id","operator":"gt","value":1},{"property":"Id","operator":"gt","value":2},{"property":"Id","operator":"gt","value":3},{"property":"Id","operator":"gt","value":4},{"property":"Id","operator":"gt","value":5}]}}""", "Filter exceeds maximum predicates limit of 4")]
     public void Compile_refuses_what_the_allowlist_and_rules_forbid(string json, string error)
     {
         Assert.Equal(error, Refusal(json));

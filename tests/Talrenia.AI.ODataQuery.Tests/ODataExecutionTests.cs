@@ -105,6 +105,8 @@ public sealed class ODataExecutionTests : IDisposable
         Assert.Equal(new[] { "Orders/Total", "Orders/Id" }, path.GetProperty("navigationFieldsFound").EnumerateArray().Select(e => e.GetString()));
         Assert.Contains("Orders($select=...)", path.GetProperty("correctUsage").GetString());
         Assert.StartsWith("OData arithmetic", bad.GetProperty("suggestion").GetString());
+        var empty = JsonDocument.Parse(await plugin.ExecuteODataQueryAsync("Customer", filter: "Status eq 'Active'&$orderby=")).RootElement;
+        Assert.Equal("The value for OData query '$orderby' cannot be empty.", empty.GetProperty("error").GetString());
         Assert.Equal("Entity name is required", JsonDocument.Parse(await plugin.ExecuteODataQueryAsync(" ")).RootElement.GetProperty("error").GetString());
     }
 

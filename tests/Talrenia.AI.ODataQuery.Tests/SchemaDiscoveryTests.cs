@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Example;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using Talrenia.AI.ODataQuery.Models;
 using Talrenia.AI.ODataQuery.Plugins;
@@ -82,5 +83,29 @@ public sealed class SchemaDiscoveryTests : IDisposable
         Assert.Equal("Field 'Secret' is not in the allowlist for entity 'Customer'", refused.Message);
         await Assert.ThrowsAsync<EntityNotFoundException>(() => resolver.GetDistinctFieldValuesAsync("Invoice", "Id", _shop.Db));
         Assert.Equal(new object?[] { "Oslo", "Bergen", null, "Tromsø" }.Order(), (await resolver.GetDistinctFieldValuesAsync("Customer", "City", _shop.Db, 4)).Select(v => v.Value).Order());
+    }
+
+    private class MappedShopContext(DbContextOptions<ShopContext> options) : ShopContext(options)
+    {
+        protected override void OnModelCreating(ModelBuilder modelBuilder) =>
+            modelBuilder.Entity<Customer>().Property(c => c.City).HasColumnName("city_name");
+    }
+
+    [Fact]
+    public async Task Field_values_are_read_from_the_mapped_column()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"mapped-{Guid.NewGuid():N}.db");
+        var options = new DbContextOptionsBuilder<ShopContext>();
+        ShopContext.Configure(options, path);
+        using (var mapped = new MappedShopContext(options.Options))
+        {
+            mapped.Seed();
+
+            var values = await _shop.Get<EntityResolverService>().GetDistinctFieldValuesAsync("Customer", "City", mapped, 1);
+
+            Assert.Equal(("Oslo", 2), (values.Single().Value, values.Single().Count));
+        }
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        File.Delete(path);
     }
 }
