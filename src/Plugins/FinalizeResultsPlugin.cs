@@ -74,11 +74,12 @@ public class FinalizeResultsPlugin
         var execResults = _getLastExecutionResults();
         var queryResults = GetCurrentQueryResults();
 
-        // With no code results this returns the query results marked Original and raises no
-        // OnFinalized event, unlike the path below.
+        // With no code results this returns the query results marked Original, and raises
+        // OnFinalized with them like the path below.
         if (execResults == null || !execResults.Any())
         {
             // Fall back to query results if no code execution
+            RaiseFinalized(queryResults, FinalizationSource.Original, "No code execution results available. Returning query results.");
             return CreateFinalizationResponse(queryResults, queryResults, "No code execution results available. Returning query results.", FinalizationSource.Original);
         }
 

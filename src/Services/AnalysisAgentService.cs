@@ -160,7 +160,7 @@ public class AnalysisAgentService
                         Iteration = iteration,
                         PluginName = tc.PluginName ?? "Unknown",
                         FunctionName = tc.FunctionName,
-                        Arguments = tc.Arguments?.ToString()
+                        Arguments = tc.Arguments == null ? null : System.Text.Json.JsonSerializer.Serialize(tc.Arguments)
                     });
                 }
 
@@ -183,8 +183,9 @@ public class AnalysisAgentService
                 }
             }
 
-            // Check if we hit max iterations without finalizing
-            if (iteration >= MaxIterations && finalizedResults == null)
+            // Check if we hit max iterations without finalizing, unless the last reply already
+            // ended the loop without finalization
+            if (iteration >= MaxIterations && finalizedResults == null && !result.IsSuccessful)
             {
                 _logger.LogWarning("Agent hit maximum iterations ({Max})", MaxIterations);
                 

@@ -116,6 +116,7 @@ public class UnifiedQueryAgentService<TDbContext>
 
       // Track if exploration/finalization plugins have been added
       bool explorationPluginsAdded = false;
+      List<object>? exploredResults = null;
       DataExplorationPlugin? explorationPlugin = null;
       CodeExecutionPlugin? codeExecutionPlugin = null;
       FinalizeResultsPlugin? finalizePlugin = null;
@@ -154,9 +155,19 @@ public class UnifiedQueryAgentService<TDbContext>
 
         this._logger.LogDebug("Agent iteration {Iteration}", iteration);
 
-        // Dynamically add exploration plugins after query execution
-        if (queryPlugin.LastQueryResults != null && !explorationPluginsAdded)
+        // Dynamically add exploration plugins after query execution, and build them again over a
+        // later query's results
+        if (queryPlugin.LastQueryResults != null && queryPlugin.LastQueryResults != exploredResults)
         {
+          foreach (var staleName in new[] { "DataExploration", "CodeExecution", "Finalize" })
+          {
+            if (agentKernel.Plugins.TryGetPlugin(staleName, out var stalePlugin))
+            {
+              agentKernel.Plugins.Remove(stalePlugin);
+            }
+          }
+          exploredResults = queryPlugin.LastQueryResults;
+
           this._logger.LogDebug(
             "Query executed with {Count} results. Adding exploration plugins.",
             queryPlugin.LastQueryResults.Count);
@@ -250,7 +261,7 @@ public class UnifiedQueryAgentService<TDbContext>
             Iteration = iteration,
             PluginName = pluginName,
             FunctionName = functionName,
-            Arguments = call.Arguments?.ToString()
+            Arguments = call.Arguments == null ? null : JsonSerializer.Serialize(call.Arguments)
           });
 
           this._logger.LogDebug(
@@ -434,8 +445,10 @@ public class UnifiedQueryAgentService<TDbContext>
         }
       }
 
-      // Handle max iterations reached
-      if (iteration >= MaxIterations && !response.IsSuccessful && finalizedResults == null)
+      // Handle max iterations reached, unless the agent's last reply already ended the loop with a
+      // clarification or an error
+      if (iteration >= MaxIterations && !response.IsSuccessful && finalizedResults == null &&
+          !response.NeedsClarification && response.ErrorMessage == null)
       {
         this._logger.LogWarning("Agent hit maximum iterations ({Max})", MaxIterations);
 

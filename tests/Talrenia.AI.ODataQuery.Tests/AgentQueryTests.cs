@@ -60,6 +60,19 @@ public sealed class AgentQueryTests : IDisposable
     }
 
     [Fact]
+    public async Task Code_after_a_second_query_runs_over_the_second_querys_results()
+    {
+        ScriptQuery();
+        _shop.Model.CallTools(("QueryExecution-execute_odata_query", new { entityName = "Customer", filter = "Status eq 'Inactive'", select = "Id,Name,CreditLimit" }))
+            .CallTools(("CodeExecution-ExecuteFilter", new { predicate = "x.CreditLimit > 1000" }))
+            .CallTools(("Finalize-FinalizeWithCodeResults", new { explanation = "filtered" }));
+
+        var response = await Ask();
+
+        Assert.Equal(("Cy", 1), (Names(response), response.PreFilterRecordCount));
+    }
+
+    [Fact]
     public async Task The_non_generic_orchestrator_runs_the_agent_through_the_factory()
     {
         ScriptQuery();

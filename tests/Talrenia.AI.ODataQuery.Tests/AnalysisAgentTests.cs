@@ -72,6 +72,7 @@ public sealed class AnalysisAgentTests : IDisposable
     [Theory]
     [InlineData("Finalize-FinalizeWithIndices", """{"indices":"2, x,0,9"}""", "IndexSelection", "Cy,Ada")]
     [InlineData("Finalize-FinalizeWithTop", """{"count":2}""", "TopN", "Ada,Bo")]
+    [InlineData("Finalize-FinalizeWithCodeResults", "{}", "Original", "Ada,Bo,Cy")]
     public async Task Records_can_be_finalized_by_index_or_top(string tool, string arguments, string source, string names)
     {
         _model.CallTools((tool, JsonDocument.Parse(arguments).RootElement)).Reply("Done.");
