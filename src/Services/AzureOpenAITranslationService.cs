@@ -533,7 +533,7 @@ public class AzureOpenAITranslationService
               RIGHT: Use 'expands' to include navigation data with nested 'select'
             - CRITICAL: For related entity data, use 'expands' with navigation path and nested 'select':
               Example: To get Employee.FirstName via TimeEntry.ParentWorkItemOwnerEmployee:
-                expands: [{{ path: "ParentWorkItemOwnerEmployee", select: ["FirstName", "LastName"] }}]
+                expands: [{ path: "ParentWorkItemOwnerEmployee", select: ["FirstName", "LastName"] }]
             - For joins/related data, use the 'expands' array with exact navigation paths from the schema
             - Keep filters simple and use appropriate operators (eq, ne, gt, ge, lt, le, contains, startswith, endswith)
             - If the user does not specify a result limit, default to 1000 records (top: 1000). If the user requests a specific number, use that value.
@@ -562,37 +562,37 @@ public class AzureOpenAITranslationService
             - "customers with overdue invoices" → Invoices/any(inv: inv.DueDate lt 2024-01-01)
             
             Lambda syntax in DSL:
-            {{
-              "filter": {{
+            {
+              "filter": {
                 "logic": "and",
                 "conditions": [
-                  {{
+                  {
                     "property": "AgreementBillings",  // Navigation property name
                     "operator": "any",                 // or "all"
                     "value": null,                       // Not used for lambdas
                     "valueType": null,
                     "lambdaVariable": "b",             // Variable name for the lambda
-                    "lambdaCondition": {{
+                    "lambdaCondition": {
                       "logic": "and",
                       "conditions": [
-                        {{ "property": "InvoiceNumber", "operator": "isnull", "value": null, "valueType": null }}
+                        { "property": "InvoiceNumber", "operator": "isnull", "value": null, "valueType": null }
                       ]
-                    }}
-                  }}
+                    }
+                  }
                 ],
                 "groups": null
-              }}
-            }}
+              }
+            }
             
             CRITICAL: When using lambda expressions on a navigation, do NOT include that navigation in 'expands'.
             The lambda filter handles the child data efficiently via EXISTS - expanding would cause EF Core errors.
             
             BAD (causes error):
-              "filter": {{ "conditions": [{{ "property": "AgreementBillings", "operator": "any", ... }}] }},
-              "expands": [{{ "path": "AgreementBillings", ... }}]  // ERROR: Can't expand what's in lambda!
+              "filter": { "conditions": [{ "property": "AgreementBillings", "operator": "any", ... }] },
+              "expands": [{ "path": "AgreementBillings", ... }]  // ERROR: Can't expand what's in lambda!
             
             GOOD:
-              "filter": {{ "conditions": [{{ "property": "AgreementBillings", "operator": "any", ... }}] }},
+              "filter": { "conditions": [{ "property": "AgreementBillings", "operator": "any", ... }] },
               "expands": null  // Lambda handles child filtering - no expand needed
 
             WHEN TO USE 'analysis' BLOCK INSTEAD OF LAMBDAS:
@@ -608,16 +608,16 @@ public class AzureOpenAITranslationService
             - Set analysis.computationHint: Optional formula hint (e.g., "(BillableHours / (BillableHours + InternalHours)) * 100")
 
             Example for "show employees with utilization percentage":
-            {{
+            {
               "primaryEntity": "TimeEntry",
               "select": ["IDEmployee", "BillableHours", "InternalHours"],
-              "analysis": {{
+              "analysis": {
                 "description": "Calculate % utilization as billable time divided by total time",
                 "analysisType": "aggregate",
                 "requiredFields": ["BillableHours", "InternalHours"],
                 "computationHint": "(BillableHours / (BillableHours + InternalHours)) * 100"
-              }}
-            }}
+              }
+            }
 
             IMPORTANT: If the query does NOT require computed values or aggregation, set 'analysis' to null.
 
@@ -778,37 +778,37 @@ public class AzureOpenAITranslationService
             - "customers with overdue invoices" → Invoices/any(inv: inv.DueDate lt 2024-01-01)
             
             Lambda syntax in DSL:
-            {{
-              "filter": {{
+            {
+              "filter": {
                 "logic": "and",
                 "conditions": [
-                  {{
+                  {
                     "property": "AgreementBillings",  // Navigation property name
                     "operator": "any",                 // or "all"
                     "value": null,                       // Not used for lambdas
                     "valueType": null,
                     "lambdaVariable": "b",             // Variable name for the lambda
-                    "lambdaCondition": {{
+                    "lambdaCondition": {
                       "logic": "and",
                       "conditions": [
-                        {{ "property": "InvoiceNumber", "operator": "isnull", "value": null, "valueType": null }}
+                        { "property": "InvoiceNumber", "operator": "isnull", "value": null, "valueType": null }
                       ]
-                    }}
-                  }}
+                    }
+                  }
                 ],
                 "groups": null
-              }}
-            }}
+              }
+            }
             
             CRITICAL: When using lambda expressions on a navigation, do NOT include that navigation in 'expands'.
             The lambda filter handles the child data efficiently via EXISTS - expanding would cause EF Core errors.
             
             BAD (causes error):
-              "filter": {{ "conditions": [{{ "property": "AgreementBillings", "operator": "any", ... }}] }},
-              "expands": [{{ "path": "AgreementBillings", ... }}]  // ERROR: Can't expand what's in lambda!
+              "filter": { "conditions": [{ "property": "AgreementBillings", "operator": "any", ... }] },
+              "expands": [{ "path": "AgreementBillings", ... }]  // ERROR: Can't expand what's in lambda!
             
             GOOD:
-              "filter": {{ "conditions": [{{ "property": "AgreementBillings", "operator": "any", ... }}] }},
+              "filter": { "conditions": [{ "property": "AgreementBillings", "operator": "any", ... }] },
               "expands": null  // Lambda handles child filtering - no expand needed
 
             WHEN TO USE 'analysis' BLOCK INSTEAD OF LAMBDAS:
@@ -824,16 +824,16 @@ public class AzureOpenAITranslationService
             - Set analysis.computationHint: Optional formula hint (e.g., "(BillableHours / (BillableHours + InternalHours)) * 100")
 
             Example for "show employees with utilization percentage":
-            {{
+            {
               "primaryEntity": "TimeEntry",
               "select": ["IDEmployee", "BillableHours", "InternalHours"],
-              "analysis": {{
+              "analysis": {
                 "description": "Calculate % utilization as billable time divided by total time",
                 "analysisType": "aggregate",
                 "requiredFields": ["BillableHours", "InternalHours"],
                 "computationHint": "(BillableHours / (BillableHours + InternalHours)) * 100"
-              }}
-            }}
+              }
+            }
 
             IMPORTANT: If the query does NOT require computed values or aggregation, set 'analysis' to null.
 

@@ -183,9 +183,8 @@ public class BusinessRulesService
 		// Extract title from H1 if not in frontmatter
 		if (string.IsNullOrEmpty(doc.Title))
 		{
-			// Runs on the raw content, so an H1 inside the frontmatter block could be picked up
-			// too.
-			var h1Match = Regex.Match(content, @"^#\s+(.+)$", RegexOptions.Multiline);
+			// Runs on the content after the frontmatter, so a comment in that block is not taken.
+			var h1Match = Regex.Match(doc.Content, @"^#\s+(.+)$", RegexOptions.Multiline);
 			if (h1Match.Success)
 			{
 				doc.Title = h1Match.Groups[1].Value.Trim();

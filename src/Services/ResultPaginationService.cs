@@ -179,7 +179,7 @@ public class ResultPaginationService
         var numericFields = new List<string>();
         var categoricalFields = new List<string>();
         
-        if (results!.Count == 0)
+        if (results == null || results.Count == 0)
         {
             return (numericFields, categoricalFields);
         }
@@ -223,8 +223,9 @@ public class ResultPaginationService
             return jsonElement.EnumerateObject().Select(p => (p.Name, (object?)GetJsonValue(p.Value)));
         }
         
-        // Reads the public properties of the runtime type through reflection.
-        return obj.GetType().GetProperties().Select(p => (p.Name, p.GetValue(obj)));
+        // Reads the public properties of the runtime type through reflection; indexers take
+        // arguments and are left out.
+        return obj.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0).Select(p => (p.Name, p.GetValue(obj)));
     }
     
     private static object? GetJsonValue(System.Text.Json.JsonElement element)

@@ -44,6 +44,13 @@ public class PaginationTests
     }
 
     [Fact]
+    public void CreateAutoSummary_takes_no_records_and_plain_values()
+    {
+        Assert.Equal(0, _pages.CreateAutoSummary(null).TotalCount);
+        Assert.Equal(new[] { "Length" }, _pages.CreateAutoSummary(new List<object?> { "Oslo", "Bergen" }).NumericFieldStats.Keys);
+    }
+
+    [Fact]
     public void Paginate_pages_and_hands_out_tokens()
     {
         var typed = _pages.Paginate(Enumerable.Range(1, 101), pageNumber: 2);
