@@ -34,7 +34,7 @@ public class CodeExecutionPlugin
 
     /// <summary>
     /// Gets the results from the last code execution (if any).
-    /// Used by ODataQueryAgent to retrieve filtered results after SK agent completes.
+    /// Used by the agent services to retrieve filtered results after SK agent completes.
     /// </summary>
     public List<object>? LastExecutionResults
     {
@@ -307,9 +307,9 @@ Example: result = data.Where(x => x.Status == ""Active"" && x.Price > 100).ToLis
     /// </summary>
     private static List<object> ConvertToObjectList(object results)
     {
-        if (results is IEnumerable<object> queryable)
+        if (results is IEnumerable<object> objects)
         {
-            return queryable.ToList();
+            return objects.ToList();
         }
         if (results is System.Collections.IEnumerable enumerable and not string)
         {

@@ -173,10 +173,10 @@ namespace Talrenia.AI.ODataQuery.Services
             // Resolve the queryable to validate the entity before generating SQL
             GetQueryable(entityName, dbContext);
 
-            var entityType2 = dbContext.Model.FindEntityType(entityType);
-            var tableName = entityType2?.GetTableName();
+            var entityTypeMapping = dbContext.Model.FindEntityType(entityType);
+            var tableName = entityTypeMapping?.GetTableName();
             // The SQL names the property's mapped column, which may differ from the property name
-            var propertyName = entityType2?.FindProperty(propertyInfo.Name)?.GetColumnName() ?? propertyInfo.Name;
+            var propertyName = entityTypeMapping?.FindProperty(propertyInfo.Name)?.GetColumnName() ?? propertyInfo.Name;
 
             if (string.IsNullOrEmpty(tableName))
             {
@@ -191,7 +191,6 @@ namespace Talrenia.AI.ODataQuery.Services
             try
             {
                 // Use raw SQL to get distinct values with counts, limited to maxValues
-                var entityTypeMapping = dbContext.Model.FindEntityType(entityType);
                 var schema = entityTypeMapping?.GetSchema();
                 var fullTableName = string.IsNullOrEmpty(schema) 
                     ? $"[{tableName}]"

@@ -22,9 +22,9 @@ public class ODataModelBuilderService
     /// </summary>
     private readonly ConcurrentDictionary<Type, IEdmModel> _modelCache = new();
 
-    public ODataModelBuilderService(ILogger<ODataModelBuilderService> _logger)
+    public ODataModelBuilderService(ILogger<ODataModelBuilderService> logger)
     {
-        this._logger = _logger;
+        _logger = logger;
     }
 
     /// <summary>

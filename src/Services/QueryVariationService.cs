@@ -204,17 +204,17 @@ public class QueryVariationService
         else if (dsl.Top.HasValue && dsl.Top.Value >= 10)
         {
             // Without a date filter, offer the next page of results instead
-            var broaderTimeVariation = CloneDsl(dsl);
+            var nextPageVariation = CloneDsl(dsl);
             // Skip equals Top, so with Top 25 this returns results 26 to 50 under the same filter
             // and sort.
-            broaderTimeVariation.Skip = dsl.Top; // This acts as "next page" effectively
+            nextPageVariation.Skip = dsl.Top; // This acts as "next page" effectively
             variations.Add(new QueryVariation
             {
                 Type = VariationType.AlternateScope,
                 Title = "Show next page",
                 Description = $"Skip to results {(dsl.Top ?? 0) + 1} and beyond",
                 NaturalLanguage = request.OriginalNaturalLanguage + " (next page)",
-                Dsl = broaderTimeVariation
+                Dsl = nextPageVariation
             });
         }
 
