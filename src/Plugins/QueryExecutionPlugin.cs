@@ -175,7 +175,7 @@ public class QueryExecutionPlugin<TDbContext> where TDbContext : DbContext
                 ?? throw new InvalidOperationException("ExecuteAsync returned null");
 
             // This cast requires ExecuteAsync<T> to return exactly Task<ExecuteResponse>.
-            var result = await (Task<Models.ExecuteResponse>)executeTask;
+            var result = await (Task<ExecuteResponse>)executeTask;
 
             // Failed executions are returned with the attempted query string. A null message
             // becomes empty before it reaches GetErrorSuggestion, which lowercases its argument.
@@ -191,7 +191,7 @@ public class QueryExecutionPlugin<TDbContext> where TDbContext : DbContext
             }
 
             // Store full results - code plugins can apply C# filtering
-            LastQueryResults = result.Results.Cast<object>().ToList();
+            LastQueryResults = result.Results.ToList();
             LastEntityType = entityType;
             LastEntityName = entityName;
             LastODataQuery = odataQuery;

@@ -194,7 +194,7 @@ public class CSharpCodeExecutor
 				}
 
 				// Execute the script
-				var executionResult = await _scriptingService.ExecuteAsync<ScriptGlobals>(
+				await _scriptingService.ExecuteAsync<ScriptGlobals>(
 					compiledScript,
 					scriptGlobals,
 					request.CancellationToken);

@@ -67,7 +67,7 @@ public class AnalysisAgentService
             
             var codePlugin = new CodeExecutionPlugin(
                 _scriptingService,
-                request.Results.Cast<object>().ToList(),
+                request.Results.ToList(),
                 request.EntityName,
                 request.SchemaDescription);
             

@@ -102,8 +102,7 @@ public class ODataExecutionService
                 // for the database call and does not observe the cancellation token.
                 foreach (var item in queryable)
                 {
-                    var result1 = UnwrapSelectExpandWrapper(item);
-                    results.Add(result1);
+                    results.Add(UnwrapSelectExpandWrapper(item));
                 }
             }
             else
@@ -268,15 +267,15 @@ public class ODataExecutionService
             {
                 // Convert collections, converting any dictionary items to ExpandoObjects
                 var convertedList = new List<object>();
-                foreach (var liste in list)
+                foreach (var element in list)
                 {
-                    if (liste is IDictionary<string, object?> listDict)
+                    if (element is IDictionary<string, object?> listDict)
                     {
                         convertedList.Add(ToExpandoObject(listDict));
                     }
                     else
                     {
-                        convertedList.Add(liste);
+                        convertedList.Add(element);
                     }
                 }
                 expando[kvp.Key] = convertedList;
